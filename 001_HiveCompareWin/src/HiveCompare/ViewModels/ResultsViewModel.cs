@@ -1,0 +1,5 @@
+using HiveCompare.Core;
+
+namespace HiveCompare.Win.ViewModels;
+
+public enum ExportKind { Markdown, Json, Excel }
