@@ -38,7 +38,7 @@ public static class DiffParser
             rem.Clear(); add.Clear();
         }
 
-        foreach (var raw0 in unified.Split('\n'))
+        foreach (var raw0 in unified.TrimEnd('\n').Split('\n'))
         {
             string raw = raw0.TrimEnd('\r');
             if (raw.StartsWith("diff ", StringComparison.Ordinal) ||

@@ -39,3 +39,25 @@ public sealed record GitPRGroup(
 /// A commit made directly on one of the compared branches, with the branch it belongs to.
 /// </summary>
 public sealed record GitDirectCommit(string Branch, string Sha, string Short, string Date, string Author, string Subject);
+
+/// <summary>
+/// The outcome of comparing a head branch with a base branch. AheadRaw counts the commits on head
+/// that base lacks, of which UniqueAhead are not yet on base by patch (git cherry's "+" commits);
+/// BehindRaw counts the commits on base that head lacks.
+/// </summary>
+public sealed record GitCompareResult(
+    string RepoName, string Base, string Head, string MergeBase,
+    int AheadRaw, int BehindRaw, int UniqueAhead,
+    IReadOnlyList<GitFileDiff> FileDiffs, IReadOnlyList<GitPRGroup> PrGroups,
+    IReadOnlyList<GitDirectCommit> DirectOnHead, IReadOnlyList<GitDirectCommit> DirectOnBase,
+    IReadOnlyList<GitUniqueCommit> UniqueCommits, string Stamp)
+{
+    /// <summary>Files with real (non-whitespace) changes.</summary>
+    public int RealFileCount => FileDiffs.Count(f => !f.WhitespaceOnly);
+
+    /// <summary>Files whose only changes are whitespace.</summary>
+    public int WhitespaceOnlyFileCount => FileDiffs.Count(f => f.WhitespaceOnly);
+
+    /// <summary>PR groups that have a PR number.</summary>
+    public int PrCount => PrGroups.Count(g => g.PrNumber is not null);
+}

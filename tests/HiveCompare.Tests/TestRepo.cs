@@ -1,0 +1,92 @@
+using Hive.Compare.Core;
+
+namespace HiveCompare.Tests;
+
+/// <summary>
+/// A real git repository in a temp folder, with its own user.name and user.email.
+/// <see cref="Scenario"/> builds the shared history: main (head) and release (base).
+/// </summary>
+public sealed class TestRepo : IDisposable
+{
+    public TestRepo(string? path = null)
+    {
+        Path = path ?? Directory.CreateTempSubdirectory("hive-test-").FullName;
+        Directory.CreateDirectory(Path);
+    }
+
+    public string Path { get; }
+
+    public string Git(params string[] args) => new GitRunner(Path).Run(args).Trim();
+
+    public void Write(string file, string text)
+    {
+        var full = System.IO.Path.Combine(Path, file);
+        Directory.CreateDirectory(System.IO.Path.GetDirectoryName(full)!);
+        File.WriteAllText(full, text);
+    }
+
+    public string Commit(string message)
+    {
+        Git("add", "-A");
+        Git("commit", "-q", "-m", message);
+        return Git("rev-parse", "HEAD");
+    }
+
+    public static TestRepo Init(string? path = null, params string[] initArgs)
+    {
+        var repo = new TestRepo(path);
+        repo.Git(["init", "-q", .. initArgs]);
+        repo.Git("config", "user.name", "Tess Ter");
+        repo.Git("config", "user.email", "tess@example.com");
+        return repo;
+    }
+
+    /// <summary>
+    /// PR 12 ("Merged PR 12: …") changes app.txt and adds a.txt; PR 13 ("Merge pull request #13 from …") adds
+    /// b.txt and renames old.txt to renamed.txt; a direct commit adds direct.txt; a whitespace-only commit
+    /// re-indents style.css; Hotfix is cherry-picked to release; release alone adds release.txt.
+    /// </summary>
+    public static TestRepo Scenario(string? path = null)
+    {
+        var repo = Init(path, "-b", "main");
+        repo.Write("app.txt", "one\ntwo\nthree\n");
+        repo.Write("style.css", "a {\n  color: red;\n}\n");
+        repo.Write("old.txt", "moved\nbut\nnot\nchanged\n");
+        repo.Commit("Initial");
+        repo.Git("branch", "release");
+
+        repo.Git("checkout", "-q", "-b", "feature/a");
+        repo.Write("app.txt", "one\ntwo\nthree\nfour\n");
+        repo.Write("a.txt", "feature a\n");
+        repo.Commit("Add feature A");
+        repo.Git("checkout", "-q", "main");
+        repo.Git("merge", "-q", "--no-ff", "-m", "Merged PR 12: Add feature A", "feature/a");
+
+        repo.Git("checkout", "-q", "-b", "feature/b");
+        repo.Write("b.txt", "feature b\n");
+        repo.Git("mv", "old.txt", "renamed.txt");
+        repo.Commit("Add feature B");
+        repo.Git("checkout", "-q", "main");
+        repo.Git("merge", "-q", "--no-ff", "-m", "Merge pull request #13 from org/feature-b", "feature/b");
+
+        repo.Write("direct.txt", "direct\n");
+        repo.Commit("Direct fix");
+        repo.Write("style.css", "a {\n    color: red;\n}\n");
+        repo.Commit("Reformat style");
+        repo.Write("hotfix.txt", "hotfix\n");
+        var hotfix = repo.Commit("Hotfix");
+
+        repo.Git("checkout", "-q", "release");
+        repo.Git("cherry-pick", hotfix);
+        repo.Write("release.txt", "release only\n");
+        repo.Commit("Release notes");
+        repo.Git("checkout", "-q", "main");
+        return repo;
+    }
+
+    public void Dispose()
+    {
+        try { Directory.Delete(Path, recursive: true); }
+        catch (IOException) { }
+    }
+}
