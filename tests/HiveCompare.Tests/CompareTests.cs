@@ -31,14 +31,14 @@ public sealed class CompareTests(ScenarioFixture fixture) : IClassFixture<Scenar
         Assert.Equal(("13", "org/feature-b"), (File("b.txt").PrNumber, File("b.txt").PrTitle));
         Assert.Equal(("R", "old.txt", "13"), (File("renamed.txt").Change, File("renamed.txt").OldPath, File("renamed.txt").PrNumber));
         Assert.Equal((null, "(direct commit)"), (File("direct.txt").PrNumber, File("direct.txt").PrTitle));
-        Assert.Equal([null, null, "12", "13"], _result.PrGroups.Select(g => g.PrNumber).Order());
-        Assert.Equal(2, _result.PrCount);
+        Assert.Equal([null, null, "12", "13", "14"], _result.PrGroups.Select(g => g.PrNumber).Order());
+        Assert.Equal(3, _result.PrCount);
     }
 
     [Fact]
     public void WhitespaceOnlyAndBaseSideChangesAreMarked()
     {
-        Assert.True(File("style.css").WhitespaceOnly);
+        Assert.Equal((true, "14"), (File("style.css").WhitespaceOnly, File("style.css").PrNumber));
         Assert.False(File("app.txt").WhitespaceOnly);
         Assert.Equal(1, _result.WhitespaceOnlyFileCount);
         Assert.Equal(_result.FileDiffs.Count - 1, _result.RealFileCount);
@@ -49,7 +49,7 @@ public sealed class CompareTests(ScenarioFixture fixture) : IClassFixture<Scenar
     [Fact]
     public void DirectCommitsAreListedForEachSide()
     {
-        Assert.Equal(["Hotfix", "Reformat style", "Direct fix"], _result.DirectOnHead.Select(c => c.Subject));
+        Assert.Equal(["Hotfix", "Direct fix"], _result.DirectOnHead.Select(c => c.Subject));
         Assert.All(_result.DirectOnHead, c => Assert.Equal("main", c.Branch));
         Assert.Equal(["Release notes", "Hotfix"], _result.DirectOnBase.Select(c => c.Subject));
         Assert.All(_result.DirectOnBase, c => Assert.Equal("release", c.Branch));
@@ -63,7 +63,7 @@ public sealed class CompareTests(ScenarioFixture fixture) : IClassFixture<Scenar
         Assert.Contains("Direct fix", subjects);
         Assert.Equal("PR 12", _result.UniqueCommits.Single(c => c.Subject == "Add feature A").PrLabel);
         Assert.Equal(_result.UniqueCommits.Count, _result.UniqueAhead);
-        Assert.Equal(7, _result.AheadRaw);
+        Assert.Equal(8, _result.AheadRaw);
         Assert.Equal(2, _result.BehindRaw);
         Assert.True(_result.AheadRaw >= _result.UniqueAhead);
     }
@@ -81,7 +81,7 @@ public sealed class CompareTests(ScenarioFixture fixture) : IClassFixture<Scenar
 
     [Fact]
     public void BranchesListsEveryBranch() =>
-        Assert.Equal(["feature/a", "feature/b", "main", "release"], fixture.Comparer.Branches());
+        Assert.Equal(["chore/css", "feature/a", "feature/b", "main", "release"], fixture.Comparer.Branches());
 
     [Fact]
     public void OptionLikeOrRangeNamesAreRefused()

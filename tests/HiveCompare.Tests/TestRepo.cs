@@ -43,8 +43,8 @@ public sealed class TestRepo : IDisposable
 
     /// <summary>
     /// PR 12 ("Merged PR 12: …") changes app.txt and adds a.txt; PR 13 ("Merge pull request #13 from …") adds
-    /// b.txt and renames old.txt to renamed.txt; a direct commit adds direct.txt; a whitespace-only commit
-    /// re-indents style.css; Hotfix is cherry-picked to release; release alone adds release.txt.
+    /// b.txt and renames old.txt to renamed.txt; a direct commit adds direct.txt; PR 14 only re-indents
+    /// style.css; Hotfix is cherry-picked to release; release alone adds release.txt.
     /// </summary>
     public static TestRepo Scenario(string? path = null)
     {
@@ -71,8 +71,11 @@ public sealed class TestRepo : IDisposable
 
         repo.Write("direct.txt", "direct\n");
         repo.Commit("Direct fix");
+        repo.Git("checkout", "-q", "-b", "chore/css");
         repo.Write("style.css", "a {\n    color: red;\n}\n");
         repo.Commit("Reformat style");
+        repo.Git("checkout", "-q", "main");
+        repo.Git("merge", "-q", "--no-ff", "-m", "Merged PR 14: Reformat style", "chore/css");
         repo.Write("hotfix.txt", "hotfix\n");
         var hotfix = repo.Commit("Hotfix");
 
@@ -82,6 +85,14 @@ public sealed class TestRepo : IDisposable
         repo.Commit("Release notes");
         repo.Git("checkout", "-q", "main");
         return repo;
+    }
+
+    /// <summary>A clone of <paramref name="source"/>, bare or with origin/… branches.</summary>
+    public static TestRepo Clone(string source, bool bare = false)
+    {
+        var clone = new TestRepo();
+        clone.Git(bare ? ["clone", "-q", "--bare", source, "."] : ["clone", "-q", source, "."]);
+        return clone;
     }
 
     public void Dispose()

@@ -3,7 +3,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using HiveCompare.Core;
+using Hive.Compare.Core;
 
 namespace HiveCompare.Win.Controls;
 
@@ -69,9 +69,9 @@ public static class DiffDocument
 
             var (ln, lt) = r.Kind switch
             {
-                DiffRowKind.Add => (DiffBrushes.EmptyBg, DiffBrushes.NewBg),
-                DiffRowKind.Del => (DiffBrushes.OldBg, DiffBrushes.EmptyBg),
-                DiffRowKind.Mod => (DiffBrushes.OldBg, DiffBrushes.NewBg),
+                DiffRowKind.Added => (DiffBrushes.EmptyBg, DiffBrushes.NewBg),
+                DiffRowKind.Removed => (DiffBrushes.OldBg, DiffBrushes.EmptyBg),
+                DiffRowKind.Changed => (DiffBrushes.OldBg, DiffBrushes.NewBg),
                 _ => (DiffBrushes.ClearBg, DiffBrushes.ClearBg),
             };
             (string no, string text, Brush bg) l = (r.LeftNo?.ToString() ?? "", r.Left, ln);

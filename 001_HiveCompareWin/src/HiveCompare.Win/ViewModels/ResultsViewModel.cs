@@ -1,4 +1,4 @@
-using HiveCompare.Core;
+using Hive.Compare.Core;
 
 namespace HiveCompare.Win.ViewModels;
 
