@@ -68,7 +68,7 @@ public sealed class RuleTests
     [Fact]
     public void SideBySideMakesNoRowAfterTheFinalNewline()
     {
-        using var repo = TestRepo.Init(null, "-b", "main");
+        using var repo = TestRepo.Init();
         repo.Write("f.txt", "1\n2\n3\n");
         repo.Commit("three");
         repo.Write("f.txt", "1\n2\n3\n4\n");

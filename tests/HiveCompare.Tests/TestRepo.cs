@@ -8,13 +8,7 @@ namespace HiveCompare.Tests;
 /// </summary>
 public sealed class TestRepo : IDisposable
 {
-    public TestRepo(string? path = null)
-    {
-        Path = path ?? Directory.CreateTempSubdirectory("hive-test-").FullName;
-        Directory.CreateDirectory(Path);
-    }
-
-    public string Path { get; }
+    public string Path { get; } = Directory.CreateTempSubdirectory("hive-test-").FullName;
 
     public string Git(params string[] args) => new GitRunner(Path).Run(args).Trim();
 
@@ -32,10 +26,10 @@ public sealed class TestRepo : IDisposable
         return Git("rev-parse", "HEAD");
     }
 
-    public static TestRepo Init(string? path = null, params string[] initArgs)
+    public static TestRepo Init()
     {
-        var repo = new TestRepo(path);
-        repo.Git(["init", "-q", .. initArgs]);
+        var repo = new TestRepo();
+        repo.Git("init", "-q", "-b", "main");
         repo.Git("config", "user.name", "Tess Ter");
         repo.Git("config", "user.email", "tess@example.com");
         return repo;
@@ -46,9 +40,9 @@ public sealed class TestRepo : IDisposable
     /// b.txt and renames old.txt to renamed.txt; a direct commit adds direct.txt; PR 14 only re-indents
     /// style.css; Hotfix is cherry-picked to release; release alone adds release.txt.
     /// </summary>
-    public static TestRepo Scenario(string? path = null)
+    public static TestRepo Scenario()
     {
-        var repo = Init(path, "-b", "main");
+        var repo = Init();
         repo.Write("app.txt", "one\ntwo\nthree\n");
         repo.Write("style.css", "a {\n  color: red;\n}\n");
         repo.Write("old.txt", "moved\nbut\nnot\nchanged\n");
