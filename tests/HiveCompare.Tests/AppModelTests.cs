@@ -207,6 +207,16 @@ public sealed class AppModelTests : IDisposable
         var sample = new AppModel();
         await sample.OpenSampleAsync();
         Assert.StartsWith("The sample repository could not be prepared.", sample.ErrorMessage);
+
+        // A copy cut short by an I/O error (here a dangling link) is made again on the next run.
+        var bundled = Directory.CreateDirectory(Path.Combine(_home, "bundled", "objects")).Parent!.FullName;
+        File.WriteAllText(Path.Combine(bundled, "HEAD"), "ref: refs/heads/main\n");
+        File.CreateSymbolicLink(Path.Combine(bundled, "objects", "pack"), Path.Combine(_home, "gone"));
+        Assert.ThrowsAny<IOException>(() => SampleRepository.Install(bundled, Path.Combine(_home, "installed")));
+        File.Delete(Path.Combine(bundled, "objects", "pack"));
+        File.WriteAllText(Path.Combine(bundled, "objects", "pack"), "data");
+        SampleRepository.Install(bundled, Path.Combine(_home, "installed"));
+        Assert.True(File.Exists(Path.Combine(_home, "installed", ".git", "objects", "pack")));
     }
 
     public void Dispose()

@@ -63,6 +63,9 @@ public sealed class RuleTests
             rows.Select(r => r.Kind));
         Assert.Equal((1, "old", 1, "new"), (rows[1].LeftNo, rows[1].Left, rows[1].RightNo, rows[1].Right));
         Assert.Equal((null, 3), (rows[5].LeftNo, rows[5].RightNo));
+        var dashes = DiffParser.SideBySide("@@ -1,2 +1,2 @@\n--- note\n+++ total\n x\n");
+        Assert.Equal((1, "-- note", 1, "++ total"), (dashes[1].LeftNo, dashes[1].Left, dashes[1].RightNo, dashes[1].Right));
+        Assert.Equal((2, 2), (dashes[2].LeftNo, dashes[2].RightNo));
     }
 
     [Fact]

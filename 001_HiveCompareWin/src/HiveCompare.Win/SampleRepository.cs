@@ -14,19 +14,24 @@ public static class SampleRepository
 
     /// <summary>
     /// Copies the bundled git data to <paramref name="defaultFolder"/>/.git on first use, and returns
-    /// <paramref name="defaultFolder"/>. IOException and UnauthorizedAccessException reach the caller.
+    /// <paramref name="defaultFolder"/>. The copy is made in .git.partial and moved into place once whole,
+    /// so a copy cut short is made again next time. IOException and UnauthorizedAccessException reach the caller.
     /// </summary>
     public static string Install(string bundledGitFolder, string defaultFolder)
     {
         var gitFolder = Path.Combine(defaultFolder, ".git");
         if (!Directory.Exists(gitFolder))
         {
+            var partial = gitFolder + ".partial";
+            if (Directory.Exists(partial)) Directory.Delete(partial, recursive: true);
             foreach (var file in Directory.GetFiles(bundledGitFolder, "*", SearchOption.AllDirectories))
             {
-                var target = Path.Combine(gitFolder, Path.GetRelativePath(bundledGitFolder, file));
+                var target = Path.Combine(partial, Path.GetRelativePath(bundledGitFolder, file));
                 Directory.CreateDirectory(Path.GetDirectoryName(target)!);
                 File.Copy(file, target);
             }
+
+            Directory.Move(partial, gitFolder);
         }
 
         return defaultFolder;

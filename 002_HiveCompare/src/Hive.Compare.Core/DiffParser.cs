@@ -20,6 +20,7 @@ public static class DiffParser
         int a = 0, b = 0;
         var rem = new List<(int n, string text)>();
         var add = new List<(int n, string text)>();
+        bool inHunk = false;
 
         void Flush()
         {
@@ -41,10 +42,11 @@ public static class DiffParser
         foreach (var raw0 in unified.TrimEnd('\n').Split('\n'))
         {
             string raw = raw0.TrimEnd('\r');
+            if (raw.StartsWith("diff ", StringComparison.Ordinal)) inHunk = false;
             if (raw.StartsWith("diff ", StringComparison.Ordinal) ||
                 raw.StartsWith("index ", StringComparison.Ordinal) ||
-                raw.StartsWith("--- ", StringComparison.Ordinal) ||
-                raw.StartsWith("+++ ", StringComparison.Ordinal) ||
+                (!inHunk && raw.StartsWith("--- ", StringComparison.Ordinal)) ||
+                (!inHunk && raw.StartsWith("+++ ", StringComparison.Ordinal)) ||
                 raw.StartsWith("new file", StringComparison.Ordinal) ||
                 raw.StartsWith("deleted file", StringComparison.Ordinal) ||
                 raw.StartsWith("rename ", StringComparison.Ordinal) ||
@@ -54,6 +56,7 @@ public static class DiffParser
             if (raw.StartsWith("@@", StringComparison.Ordinal))
             {
                 Flush();
+                inHunk = true;
                 var m = HunkRe.Match(raw);
                 if (m.Success) { a = int.Parse(m.Groups[1].Value); b = int.Parse(m.Groups[2].Value); }
                 rows.Add(new DiffRow(null, raw, null, "", DiffRowKind.Hunk));

@@ -90,19 +90,22 @@ public static class DiffDocument
     {
         var lines = unifiedText.Split('\n');
         var list = new List<UnifiedLineVm>(lines.Length);
+        var inHunk = false;
         foreach (var lineRaw in lines)
         {
             var l = lineRaw.TrimEnd('\r');
-            var (fg, bg) = Classify(l);
+            if (l.StartsWith("diff ", System.StringComparison.Ordinal)) inHunk = false;
+            var (fg, bg) = Classify(l, inHunk);
+            if (l.StartsWith("@@", System.StringComparison.Ordinal)) inHunk = true;
             list.Add(new UnifiedLineVm { Text = l.Length == 0 ? " " : l, Fg = fg, Bg = bg });
         }
         return list;
     }
 
-    internal static (Brush fg, Brush bg) Classify(string l)
+    internal static (Brush fg, Brush bg) Classify(string l, bool inHunk)
     {
-        if (l.StartsWith("+++", System.StringComparison.Ordinal) ||
-            l.StartsWith("---", System.StringComparison.Ordinal))
+        if (!inHunk && (l.StartsWith("+++", System.StringComparison.Ordinal) ||
+            l.StartsWith("---", System.StringComparison.Ordinal)))
             return (DiffBrushes.SubtleFg, DiffBrushes.ClearBg);
         if (l.StartsWith("diff ", System.StringComparison.Ordinal) ||
             l.StartsWith("index ", System.StringComparison.Ordinal))
