@@ -1,5 +1,3 @@
-using Hive.Compare.Core;
-
 namespace HiveCompare.Win.ViewModels;
 
 public enum ExportKind { Markdown, Json, Excel }
