@@ -39,9 +39,9 @@ public static class DiffParser
             rem.Clear(); add.Clear();
         }
 
-        foreach (var raw0 in unified.TrimEnd('\n').Split('\n'))
+        foreach (var line in unified.TrimEnd('\n').Split('\n'))
         {
-            string raw = raw0.TrimEnd('\r');
+            string raw = line.TrimEnd('\r');
             if (raw.StartsWith("diff ", StringComparison.Ordinal)) inHunk = false;
             if (raw.StartsWith("diff ", StringComparison.Ordinal) ||
                 raw.StartsWith("index ", StringComparison.Ordinal) ||

@@ -128,7 +128,7 @@ public sealed class GitComparer
             if (prCache.TryGetValue(commit, out var cached)) return cached;
             var rows = TryLines("log", "--ancestry-path", "--format=%H%x09%P%x09%s", commit + ".." + headBranch);
             var containing = new HashSet<string>(StringComparer.Ordinal) { commit };
-            var merges = new List<(string sha, string second, string subject)>();
+            var merges = new List<(string sha, string firstParent, string subject)>();
             foreach (var r in rows)
             {
                 var p = r.Split('\t', 3);
@@ -137,7 +137,7 @@ public sealed class GitComparer
                 var parents = p[1].Split(' ', StringSplitOptions.RemoveEmptyEntries);
                 if (parents.Length > 1) merges.Add((p[0], parents[0], p[2]));
             }
-            var hit = merges.LastOrDefault(m => !containing.Contains(m.second) && NamesPr(m.subject));
+            var hit = merges.LastOrDefault(m => !containing.Contains(m.firstParent) && NamesPr(m.subject));
             PRInfo info;
             if (hit.sha != null)
             {
@@ -147,8 +147,8 @@ public sealed class GitComparer
             else
             {
                 var m = CachedMeta(commit);
-                var prTitle = !m.Subject.StartsWith("merge", StringComparison.OrdinalIgnoreCase);
-                info = new PRInfo(null, prTitle ? "(direct commit)" : "(merge)", m.Date, m.Author);
+                var direct = !m.Subject.StartsWith("merge", StringComparison.OrdinalIgnoreCase);
+                info = new PRInfo(null, direct ? "(direct commit)" : "(merge)", m.Date, m.Author);
             }
             prCache[commit] = info;
             return info;
@@ -168,8 +168,8 @@ public sealed class GitComparer
             if (commit != null)
             {
                 var m = CachedMeta(commit);
-                var prn = CachedPrInfo(commit);
-                fileDiffs.Add(new GitFileDiff(path, ns.Change, commit[..8], m.Date, m.Author, prn.Number, prn.Title, whitespaceOnly, ns.OldPath));
+                var pr = CachedPrInfo(commit);
+                fileDiffs.Add(new GitFileDiff(path, ns.Change, commit[..8], m.Date, m.Author, pr.Number, pr.Title, whitespaceOnly, ns.OldPath));
             }
             else
             {

@@ -67,16 +67,16 @@ public static class DiffDocument
                 continue;
             }
 
-            var (ln, lt) = r.Kind switch
+            var (leftBg, rightBg) = r.Kind switch
             {
                 DiffRowKind.Added => (DiffBrushes.EmptyBg, DiffBrushes.NewBg),
                 DiffRowKind.Removed => (DiffBrushes.OldBg, DiffBrushes.EmptyBg),
                 DiffRowKind.Changed => (DiffBrushes.OldBg, DiffBrushes.NewBg),
                 _ => (DiffBrushes.ClearBg, DiffBrushes.ClearBg),
             };
-            (string no, string text, Brush bg) l = (r.LeftNo?.ToString() ?? "", r.Left, ln);
-            (string no, string text, Brush bg) rt = (r.RightNo?.ToString() ?? "", r.Right, lt);
-            (var a, var b) = swapSides ? (rt, l) : (l, rt);
+            (string no, string text, Brush bg) left = (r.LeftNo?.ToString() ?? "", r.Left, leftBg);
+            (string no, string text, Brush bg) right = (r.RightNo?.ToString() ?? "", r.Right, rightBg);
+            (var a, var b) = swapSides ? (right, left) : (left, right);
             list.Add(new SplitRowVm
             {
                 LeftNo = a.no, LeftText = a.text.Length == 0 ? " " : a.text, LeftBg = a.bg,

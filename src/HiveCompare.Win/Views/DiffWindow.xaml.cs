@@ -10,7 +10,7 @@ namespace HiveCompare.Win.Views;
 public partial class DiffWindow : Window
 {
     private readonly DiffPayload _payload;
-    private bool _mainOnLeft = true;
+    private bool _headOnLeft = true;
     private readonly System.Windows.Threading.DispatcherTimer _copyTimer = new()
     {
         Interval = TimeSpan.FromSeconds(1.4),
@@ -28,7 +28,7 @@ public partial class DiffWindow : Window
 
         Title = $"Diff: {FileName}";
         FileNameLabel.Text = FileName;
-        PathLabel.Text = payload.OldPath is { } oldP ? $"{oldP} renamed to {payload.Path}" : payload.Path;
+        PathLabel.Text = payload.OldPath is { } oldPath ? $"{oldPath} renamed to {payload.Path}" : payload.Path;
         CopyNameButton.ToolTip = $"Copy the file name ({FileName})";
         CopyPathButton.ToolTip = $"Copy the full path ({payload.Path})";
 
@@ -47,7 +47,7 @@ public partial class DiffWindow : Window
     private void Refresh()
     {
         var diff = ActiveText;
-        SidesLabel.Text = $"{(_mainOnLeft ? _payload.Head : _payload.Base)} on the left, {(_mainOnLeft ? _payload.Base : _payload.Head)} on the right";
+        SidesLabel.Text = $"{(_headOnLeft ? _payload.Head : _payload.Base)} on the left, {(_headOnLeft ? _payload.Base : _payload.Head)} on the right";
         bool unified = UnifiedRadio.IsChecked == true;
         SwapButton.Visibility = unified ? Visibility.Collapsed : Visibility.Visible;
 
@@ -60,7 +60,7 @@ public partial class DiffWindow : Window
         Viewer.Visibility = Visibility.Visible;
         EmptyState.Visibility = Visibility.Collapsed;
         Viewer.Unified = unified;
-        Viewer.SwapSides = _mainOnLeft;
+        Viewer.SwapSides = _headOnLeft;
         Viewer.DiffText = diff;
     }
 
@@ -105,7 +105,7 @@ public partial class DiffWindow : Window
 
     private void Swap_Click(object sender, RoutedEventArgs e)
     {
-        _mainOnLeft = !_mainOnLeft;
+        _headOnLeft = !_headOnLeft;
         Refresh();
     }
 
