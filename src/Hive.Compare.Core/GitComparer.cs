@@ -62,7 +62,7 @@ public sealed class GitComparer
         return _git.Run([.. args]);
     }
 
-    public CommitDetail GetCommitDetail(string reference, string branch, string prNumber)
+    public CommitDetail GetCommitDetail(string reference, string? branch, string? prNumber)
     {
         RefName.RequireCommit(reference);
         var sha = _git.Trimmed("rev-parse", "--verify", reference + "^{commit}");

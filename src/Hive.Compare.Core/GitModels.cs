@@ -35,7 +35,7 @@ public sealed record CommitDetail(
     string AuthorEmail,
     string Subject,
     string Body,
-    string Branch,
+    string? Branch,
     string? PrNumber,
     IReadOnlyList<CommitFilePatch> Files,
     int Insertions,

@@ -21,7 +21,7 @@ public sealed class GitRunner
     /// <see cref="GitNotFoundException"/> carries the error shown to the user.
     /// </summary>
     private static readonly object GitLock = new object();
-    private static string _gitExe;
+    private static string? _gitExe;
     private static string GitExe
     {
         get
@@ -39,7 +39,7 @@ public sealed class GitRunner
     /// <summary>
     /// Finds git.exe: PATH first, then the standard install locations so Hive works when launched from Explorer without a shell environment.
     /// </summary>
-    internal static string FindGit()
+    internal static string? FindGit()
     {
         var name = OperatingSystem.IsWindows() ? "git.exe" : "git";
         var dirs = (Environment.GetEnvironmentVariable("PATH") ?? "")

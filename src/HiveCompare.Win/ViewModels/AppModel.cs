@@ -430,7 +430,7 @@ public sealed class AppModel : ObservableBase
     public void IgnoreFile(string path) => AddIgnore(CurrentIgnores.Files, path);
 
     /// <summary>An ignore-all on a PR row.</summary>
-    public void IgnorePr(string prNumber)
+    public void IgnorePr(string? prNumber)
     {
         if (!string.IsNullOrEmpty(prNumber))
         {
@@ -863,7 +863,7 @@ public sealed class AppModel : ObservableBase
         }
     }
 
-    public async Task<CommitDetail?> GetCommitDetailAsync(string reference, string branch, string? prNumber)
+    public async Task<CommitDetail?> GetCommitDetailAsync(string reference, string? branch, string? prNumber)
     {
         if (Busy || _comparer is not { } comparer)
         {

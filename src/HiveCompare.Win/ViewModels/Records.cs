@@ -10,4 +10,4 @@ public sealed record PrFileEntry(string Path, bool WhitespaceOnly)
     public string ShortPath => Hive.Compare.Core.PathDisplay.Short(Path);
 }
 
-public sealed record DiffPayload(string Path, string OldPath, string Base, string Head, string Text, string IgnoredText);
+public sealed record DiffPayload(string Path, string? OldPath, string Base, string Head, string Text, string IgnoredText);
