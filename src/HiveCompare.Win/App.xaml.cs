@@ -18,8 +18,8 @@ public partial class App : Application
     /// Where diagnostics go when no console is attached.
     /// </summary>
     private static string LogFolder => Path.Combine(
-        System.Environment.GetFolderPath(
-            System.Environment.SpecialFolder.LocalApplicationData),
+        Environment.GetFolderPath(
+            Environment.SpecialFolder.LocalApplicationData),
         "HiveCompare");
 
     protected override void OnStartup(StartupEventArgs e)
@@ -67,7 +67,7 @@ public partial class App : Application
                 File.Move(path, Path.Combine(LogFolder, "crash.old.log"), overwrite: true);
             }
             File.AppendAllText(path,
-                $"[{System.DateTime.Now:yyyy-MM-dd HH:mm:ss}] "
+                $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] "
                 + $"{Redaction.Redact(exception.ToString())}\n\n");
             return path;
         }

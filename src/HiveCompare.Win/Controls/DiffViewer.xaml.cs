@@ -94,9 +94,9 @@ public static class DiffDocument
         foreach (var lineRaw in lines)
         {
             var l = lineRaw.TrimEnd('\r');
-            if (l.StartsWith("diff ", System.StringComparison.Ordinal)) inHunk = false;
+            if (l.StartsWith("diff ", StringComparison.Ordinal)) inHunk = false;
             var (fg, bg) = Classify(l, inHunk);
-            if (l.StartsWith("@@", System.StringComparison.Ordinal)) inHunk = true;
+            if (l.StartsWith("@@", StringComparison.Ordinal)) inHunk = true;
             list.Add(new UnifiedLineVm { Text = l.Length == 0 ? " " : l, Fg = fg, Bg = bg });
         }
         return list;
@@ -104,13 +104,13 @@ public static class DiffDocument
 
     internal static (Brush fg, Brush bg) Classify(string l, bool inHunk)
     {
-        if (!inHunk && (l.StartsWith("+++", System.StringComparison.Ordinal) ||
-            l.StartsWith("---", System.StringComparison.Ordinal)))
+        if (!inHunk && (l.StartsWith("+++", StringComparison.Ordinal) ||
+            l.StartsWith("---", StringComparison.Ordinal)))
             return (DiffBrushes.SubtleFg, DiffBrushes.ClearBg);
-        if (l.StartsWith("diff ", System.StringComparison.Ordinal) ||
-            l.StartsWith("index ", System.StringComparison.Ordinal))
+        if (l.StartsWith("diff ", StringComparison.Ordinal) ||
+            l.StartsWith("index ", StringComparison.Ordinal))
             return (DiffBrushes.SubtleFg, DiffBrushes.ClearBg);
-        if (l.StartsWith("@@", System.StringComparison.Ordinal))
+        if (l.StartsWith("@@", StringComparison.Ordinal))
             return (DiffBrushes.HunkFg, DiffBrushes.HunkLineBg);
         if (l.StartsWith('+')) return (DiffBrushes.AddFg, DiffBrushes.AddLineBg);
         if (l.StartsWith('-')) return (DiffBrushes.DelFg, DiffBrushes.DelLineBg);

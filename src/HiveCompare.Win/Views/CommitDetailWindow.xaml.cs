@@ -124,7 +124,7 @@ public partial class CommitDetailWindow : Window
     {
         try
         {
-            System.Windows.Clipboard.SetText(_detail.Sha);
+            Clipboard.SetText(_detail.Sha);
             CopyConfirmText.Text = "Copied SHA";
         }
         catch (COMException)

@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Input;
 using HiveCompare.Win.ViewModels;
-using IgnoreEntry = HiveCompare.Win.ViewModels.IgnoreEntry;
 
 namespace HiveCompare.Win.Views;
 

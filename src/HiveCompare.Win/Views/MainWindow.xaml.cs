@@ -9,12 +9,6 @@ using System.Windows.Media;
 using Microsoft.Win32;
 using Hive.Compare.Core;
 using HiveCompare.Win.ViewModels;
-using MenuItem = System.Windows.Controls.MenuItem;
-using Button = System.Windows.Controls.Button;
-using TextBox = System.Windows.Controls.TextBox;
-using DataGrid = System.Windows.Controls.DataGrid;
-using DataGridRow = System.Windows.Controls.DataGridRow;
-using Orientation = System.Windows.Controls.Orientation;
 
 namespace HiveCompare.Win.Views;
 
@@ -143,7 +137,7 @@ public partial class MainWindow : Window
             // executable of that name.
             Process.Start(new ProcessStartInfo(SupportUrl) { UseShellExecute = true });
         }
-        catch (Exception ex) when (ex is System.ComponentModel.Win32Exception
+        catch (Exception ex) when (ex is Win32Exception
                                  or InvalidOperationException)
         {
             MessageBox.Show(this,
