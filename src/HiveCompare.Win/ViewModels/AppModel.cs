@@ -640,39 +640,34 @@ public sealed class AppModel : ObservableBase
 
         try
         {
-            GitComparer comparer;
-            string[] branches;
-            string repoName;
+            var runner = new GitRunner(path);
+            if (!await Task.Run(runner.IsRepo))
             {
-                var runner = new GitRunner(path);
-                if (!await Task.Run(runner.IsRepo))
-                {
-                    ErrorMessage =
-                        $"{name} is not a git clone. " +
-                        "Choose the top folder of a clone, the one that contains the .git folder.";
-                    Status = RepoLoaded ? $"{RepoName}: {Branches.Count} branches." : "";
-                    return;
-                }
+                ErrorMessage =
+                    $"{name} is not a git clone. " +
+                    "Choose the top folder of a clone, the one that contains the .git folder.";
+                Status = RepoLoaded ? $"{RepoName}: {Branches.Count} branches." : "";
+                return;
+            }
 
-                comparer = new GitComparer(runner);
-                branches = await Task.Run(comparer.Branches);
-                repoName = sample ? "Sample Repository" : await Task.Run(comparer.RepoName);
-                // Published only once the off-thread work has succeeded: until then a Compare or a Close
-                // would run against the repository that is still open while the branch lists describe the
-                // new one.
-                _comparer = comparer;
-                RepoPath = path;
-                RepoPathInput = path;
-                IsSample = sample;
-                RepoName = repoName;
-                Result = null;
-                ApplyBranches(branches, resetSelection: true);
-                RepoLoaded = true;
-                if (_settings.RepoPath != path)
-                {
-                    _settings.RepoPath = path;
-                    SaveSettings();
-                }
+            var comparer = new GitComparer(runner);
+            var branches = await Task.Run(comparer.Branches);
+            var repoName = sample ? "Sample Repository" : await Task.Run(comparer.RepoName);
+            // Published only once the off-thread work has succeeded: until then a Compare or a Close
+            // would run against the repository that is still open while the branch lists describe the
+            // new one.
+            _comparer = comparer;
+            RepoPath = path;
+            RepoPathInput = path;
+            IsSample = sample;
+            RepoName = repoName;
+            Result = null;
+            ApplyBranches(branches, resetSelection: true);
+            RepoLoaded = true;
+            if (_settings.RepoPath != path)
+            {
+                _settings.RepoPath = path;
+                SaveSettings();
             }
 
             Status = $"{repoName}: {branches.Length} branches.";
