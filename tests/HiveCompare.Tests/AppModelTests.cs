@@ -141,6 +141,11 @@ public sealed class AppModelTests : IDisposable
         Assert.Equal(("Direct fix", "origin/main", "direct.txt"), (detail!.Subject, detail.Branch, detail.Files.Single().Path));
         Assert.Null(await app.GetCommitDetailAsync("no-such-commit", direct.Branch, null));
         Assert.StartsWith("The commit could not be loaded.", app.ErrorMessage);
+        Assert.NotNull(await app.GetDiffAsync("style.css"));
+        Assert.Null(app.ErrorMessage);
+        await app.GetCommitDetailAsync("no-such-commit", direct.Branch, null);
+        Assert.NotNull(await app.GetCommitDetailAsync(direct.Sha, direct.Branch, null));
+        Assert.Null(app.ErrorMessage);
     }
 
     [Fact]

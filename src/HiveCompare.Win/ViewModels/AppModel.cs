@@ -838,6 +838,7 @@ public sealed class AppModel : ObservableBase
         }
 
         LoadingDetail = true;
+        ErrorMessage = null;
         try
         {
             var baseBranch = result.Base;
@@ -866,6 +867,7 @@ public sealed class AppModel : ObservableBase
         }
 
         LoadingDetail = true;
+        ErrorMessage = null;
         try
         {
             return await Task.Run(() => comparer.GetCommitDetail(reference, branch, prNumber));
